@@ -439,7 +439,7 @@ namespace CuerpoVoluntarios
                ShowError(tabNewCauchosList, "Selecione un Caucho");
                return;  
             }
-            if (CheckEmptyCaucho(caucho_id))
+            if (CheckEmptyCaucho(Convert.ToUInt32(((DataRowView)tabNewCauchosList.SelectedItem)["num_caucho"])))
             {
                 ShowError(tabNewCauchosList, "Este Caucho ya esta en uso no puede crear un contrato nuevo.");
                 return;
@@ -480,7 +480,7 @@ namespace CuerpoVoluntarios
 
             }
 
-            this.id_caucho = caucho_id;
+            this.id_caucho = id_contrato;
             
             btnRecojerCaucho.IsEnabled = true;
             btnRecojerCauchoReal.IsEnabled = true;
@@ -969,6 +969,9 @@ namespace CuerpoVoluntarios
             if (ValidateDonativo(out donativo))
             {
                 InsertDonativo(this.id_contrato, donativo, "Recojido", this.tabNewFechaEntsrega.Value);
+                MySqlCommand free_caucho = new MySqlCommand("UPDATE cauchos SET caucho_contrato_id = 0 WHERE caucho_contrato_id = @id_contrato;", conn);
+                free_caucho.Parameters.AddWithValue("@id_contrato", this.id_contrato);
+                free_caucho.ExecuteNonQuery();
                 ClearContrato();
                 this.tabCauchos.Focus();
             }     
