@@ -25,7 +25,6 @@ namespace CuerpoVoluntarios.Tests
     public class JobTests : IClassFixture<DatabaseFixture>
     {
         private const string cs = @"server=localhost;userid=root;password=;database=cuerpovoluntarios";
-        private const string InsertDonativoSql = "INSERT INTO cauchos_log (id, id_contrato, user,donativo,comment,fecha) VALUES (NULL, @contrato_caucho_id, @usuario ,@donativo,@comentario, @fecha);";
         private static int nextCaucho = 100;
 
         public JobTests(DatabaseFixture database) { }
@@ -106,7 +105,7 @@ namespace CuerpoVoluntarios.Tests
             Convert.ToBoolean(Convert.ToInt16(Scalar("select COUNT(*) from cauchos where num_caucho = @num_caucho and caucho_contrato_id != 0;", "@num_caucho", num_caucho)));
 
         private static void InsertDonativo(uint contrato, decimal donativo, string comentario, DateTime? fecha, int user) =>
-            Scalar(InsertDonativoSql, "@usuario", user, "@donativo", donativo, "@comentario", comentario, "@contrato_caucho_id", contrato, "@fecha", fecha);
+            Scalar("INSERT INTO cauchos_log (id, id_contrato, user,donativo,comment,fecha) VALUES (NULL, @contrato_caucho_id, @usuario ,@donativo,@comentario, @fecha);", "@usuario", user, "@donativo", donativo, "@comentario", comentario, "@contrato_caucho_id", contrato, "@fecha", fecha);
 
         // MainWindow.newSaveContract_Click on a new caucho: the procedure, the link and the first donation.
         private static uint CreateContract(out uint caucho_id, out uint num_caucho, string habitacion = "Hab 12")
@@ -266,12 +265,8 @@ namespace CuerpoVoluntarios.Tests
         {
             uint caucho_id, num_caucho;
             uint id_contrato = CreateContract(out caucho_id, out num_caucho);
-            using (MySqlConnection conn = new MySqlConnection(cs))
-            {
-                conn.Open();
-                Command(conn, InsertDonativoSql, "@usuario", AdminId(), "@donativo", 5m, "@comentario", "Recojido", "@contrato_caucho_id", id_contrato, "@fecha", DateTime.Now).ExecuteNonQuery();
-                Command(conn, "UPDATE cauchos SET caucho_contrato_id = 0 WHERE caucho_contrato_id = @id_contrato;", "@id_contrato", id_contrato).ExecuteNonQuery();
-            }
+            InsertDonativo(id_contrato, 5m, "Recojido", DateTime.Now, AdminId());
+            Scalar("UPDATE cauchos SET caucho_contrato_id = 0 WHERE caucho_contrato_id = @id_contrato;", "@id_contrato", id_contrato);
 
             Assert.False(CheckEmptyCaucho(num_caucho));
             Assert.Single(Table("select * from cauchos where caucho_contrato_id = 0;").Select("id = " + caucho_id));
