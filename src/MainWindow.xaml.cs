@@ -148,9 +148,10 @@ namespace CuerpoVoluntarios
         private void LogOut()
         {
             user_id = 0;
+            IsAdmin = false;
             LoggedIn.Content = "Favor de Ingresar su Contraseña para anadir data.";
             loginControls.Visibility = System.Windows.Visibility.Visible;
-            nuevoCaucho.IsEnabled = true;
+            nuevoCaucho.IsEnabled = false;
             tabAdmin.IsEnabled = IsAdmin;
             tabAsistencia.IsEnabled = false;
             tabRecaudos.IsEnabled = false;
@@ -249,7 +250,7 @@ namespace CuerpoVoluntarios
             }
 
             int user_id;
-            if (FindUsername(tabAdminUsersUsername.Text, out user_id))
+            if (FindUsername(tabAdminUsersUsername.Text, out user_id) || user_id == -1)
             {
                 ShowError(tabAdminUsersUsername, "Nombre Usuario Ya existe use otro nombre de usuario");
                 return;
