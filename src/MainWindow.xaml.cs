@@ -121,7 +121,7 @@ namespace CuerpoVoluntarios
         {
             LoggedIn.Content = "Voluntario: " + UserFullname;
             tabNewVoluntario.Content = UserFullname;
-            tabNewVosluntario.Content = UserFullname;
+            tabDonativoVoluntario.Content = UserFullname;
             loginControls.Visibility = System.Windows.Visibility.Hidden;
             nuevoCaucho.IsEnabled = true;
             tabAdmin.IsEnabled = IsAdmin;
@@ -760,7 +760,7 @@ namespace CuerpoVoluntarios
                         tabNewComentario.Text = reader.GetString(reader.GetOrdinal("comment"));
                         tabNewNombreHabitacion.Text = reader.GetString(reader.GetOrdinal("habitacion"));
                         tabNewVoluntario.Content = reader.GetString(reader.GetOrdinal("name"));
-                        tabNewVosluntario.Content = reader.GetString(reader.GetOrdinal("name"));
+                        tabDonativoVoluntario.Content = reader.GetString(reader.GetOrdinal("name"));
 
                     }
                     
@@ -787,7 +787,7 @@ namespace CuerpoVoluntarios
             decimal donativo;
             if (ValidateDonativo(out donativo))
             {
-                InsertDonativo(id_contrato, donativo, tabNewCoamentario.Text,this.tabNewFechaEntsrega.Value);
+                InsertDonativo(id_contrato, donativo, tabDonativoComentario.Text,this.tabDonativoFecha.Value);
                 tabNuevoCauchoLoad(this.id_caucho);
                 btnRecojerCaucho.IsEnabled = true;
                 btnRecojerCauchoReal.IsEnabled = true;
@@ -914,7 +914,7 @@ namespace CuerpoVoluntarios
             newSaveContract.IsEnabled = true;
             tabNewNombreHabitacion.Text = "";
             tabNewVoluntario.Content = UserFullname;
-            tabNewVosluntario.Content = UserFullname;
+            tabDonativoVoluntario.Content = UserFullname;
             btnRecojerCauchoReal.IsEnabled = false;
             btnRecojerCaucho.IsEnabled = false;
             if (contrato_donativos_ds != null)
@@ -936,22 +936,22 @@ namespace CuerpoVoluntarios
 
         private bool ValidateDonativo(out decimal donativo)
         {
-            if (donativoComboBosx.Text.Length <= 0)
+            if (tabDonativoComboBox.Text.Length <= 0)
             {
-                ShowError(donativoComboBosx, "Donativo vacio");
+                ShowError(tabDonativoComboBox, "Donativo vacio");
                 donativo = 0;
                 return false;
             }
-            if (tabNewFechaEntsrega.Text.Length <= 0)
+            if (tabDonativoFecha.Text.Length <= 0)
             {
-                ShowError(donativoComboBosx, "Fecha del donativo vacio");
+                ShowError(tabDonativoComboBox, "Fecha del donativo vacio");
                 donativo = 0;
                 return false;
             }
 
-            if (!decimal.TryParse(donativoComboBosx.Text.Trim(), style, culture, out donativo))
+            if (!decimal.TryParse(tabDonativoComboBox.Text.Trim(), style, culture, out donativo))
             {
-                ShowError(donativoComboBosx, "Donativo tiene que ser numeros solamente");
+                ShowError(tabDonativoComboBox, "Donativo tiene que ser numeros solamente");
                 donativo = 0;
                 return false;
             }
@@ -969,7 +969,7 @@ namespace CuerpoVoluntarios
             decimal donativo;
             if (ValidateDonativo(out donativo))
             {
-                InsertDonativo(this.id_contrato, donativo, "Recojido", this.tabNewFechaEntsrega.Value);
+                InsertDonativo(this.id_contrato, donativo, "Recojido", this.tabDonativoFecha.Value);
                 MySqlCommand free_caucho = new MySqlCommand("UPDATE cauchos SET caucho_contrato_id = 0 WHERE caucho_contrato_id = @id_contrato;", conn);
                 free_caucho.Parameters.AddWithValue("@id_contrato", this.id_contrato);
                 free_caucho.ExecuteNonQuery();
