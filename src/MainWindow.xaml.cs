@@ -326,7 +326,7 @@ namespace CuerpoVoluntarios
                 DataSet ds = new DataSet();
                 monthly_totals_adp.Fill(ds, "MonthlyTotalBinding");
                 ds.AcceptChanges();
-                tabRecaudosMontlyDataGrid.DataContext = ds;
+                tabRecaudosMonthlyDataGrid.DataContext = ds;
 
             }
             catch (MySqlException e)
@@ -339,7 +339,7 @@ namespace CuerpoVoluntarios
             }
         }
 
-        private void RefreshMontlyUserTotal()
+        private void RefreshMonthlyUserTotal()
         {
             try
             {
@@ -352,7 +352,7 @@ namespace CuerpoVoluntarios
 
                 monthly_user_totals_adp = new MySqlDataAdapter(command);
                 DataSet ds = new DataSet();
-                monthly_user_totals_adp.Fill(ds, "MonthlyTotaVoluntariolBinding");
+                monthly_user_totals_adp.Fill(ds, "MonthlyTotalVoluntarioBinding");
                 ds.AcceptChanges();
                 tabRecaudosMonthlyVoluntarioDataGrid.DataContext = ds;
 
@@ -782,7 +782,7 @@ namespace CuerpoVoluntarios
 
         }
         
-        private void button2_Click(object sender, RoutedEventArgs e)
+        private void contratoCreateSaveBTN_Click(object sender, RoutedEventArgs e)
         {
             decimal donativo;
             if (ValidateDonativo(out donativo))
@@ -838,10 +838,10 @@ namespace CuerpoVoluntarios
 
 
  
-        private void tabItem41_Loaded(object sender, RoutedEventArgs e)
+        private void tabRecaudos_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshMonthlyTotal();
-            RefreshMontlyUserTotal();
+            RefreshMonthlyUserTotal();
         }
 
 
@@ -874,7 +874,7 @@ namespace CuerpoVoluntarios
             }
         }
 
-        private void tabItem1_Loaded(object sender, RoutedEventArgs e)
+        private void tabAsistencia_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshComments();
         }
@@ -924,12 +924,12 @@ namespace CuerpoVoluntarios
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void NuevoContrato_Click(object sender, RoutedEventArgs e)
         {
             ClearContrato();
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void btnRecojerCaucho_Click(object sender, RoutedEventArgs e)
         {
             this.tabDonativo.Focus();
         }
