@@ -38,7 +38,7 @@ namespace CuerpoVoluntarios
         private MySqlDataAdapter caucho_log_adp;
         private UInt32 id_contrato;
         private TabItem changed_tab;
-        private UInt32 id_caucho;
+        private UInt32 id_contrato_abierto;
         private MySqlDataAdapter comments_log_adp;
         private DataSet contrato_donativos_ds;
 
@@ -481,11 +481,11 @@ namespace CuerpoVoluntarios
 
             }
 
-            this.id_caucho = id_contrato;
+            this.id_contrato_abierto = id_contrato;
             
             btnRecojerCaucho.IsEnabled = true;
             btnRecojerCauchoReal.IsEnabled = true;
-            tabNuevoCauchoLoad(this.id_caucho);
+            tabNuevoCauchoLoad(this.id_contrato_abierto);
             MessageBox.Show("Contrato Creado");
         }
 
@@ -728,13 +728,13 @@ namespace CuerpoVoluntarios
             RefreshCauchosList();
         }
 
-        private void tabNuevoCauchoLoad(UInt32 caucho_id)
+        private void tabNuevoCauchoLoad(UInt32 contrato_id)
         {
             
             try
             {
                 MySqlCommand command = new MySqlCommand("SELECT * FROM cauchos_log cl INNER JOIN users us ON cl.user=us.id WHERE cl.id_contrato = @id_contrato", conn);
-                command.Parameters.AddWithValue("@id_contrato", caucho_id);
+                command.Parameters.AddWithValue("@id_contrato", contrato_id);
 
                 if (conn.State != ConnectionState.Open)
                 {
@@ -747,7 +747,7 @@ namespace CuerpoVoluntarios
                 contrato_donativos_ds.AcceptChanges();
 
                 command = new MySqlCommand("SELECT * FROM caucho_contrato cc INNER JOIN users us ON cc.user=us.id WHERE cc.id = @id_contrato", conn);
-                command.Parameters.AddWithValue("@id_contrato", caucho_id);
+                command.Parameters.AddWithValue("@id_contrato", contrato_id);
 
                 // Visible values get filled in here.
                 using (MySqlDataReader reader = command.ExecuteReader())
@@ -788,7 +788,7 @@ namespace CuerpoVoluntarios
             if (ValidateDonativo(out donativo))
             {
                 InsertDonativo(id_contrato, donativo, tabDonativoComentario.Text,this.tabDonativoFecha.Value);
-                tabNuevoCauchoLoad(this.id_caucho);
+                tabNuevoCauchoLoad(this.id_contrato_abierto);
                 btnRecojerCaucho.IsEnabled = true;
                 btnRecojerCauchoReal.IsEnabled = true;
                 MessageBox.Show("Donativo Andido");
@@ -827,11 +827,10 @@ namespace CuerpoVoluntarios
                 return;
             }
             DataRowView row = (DataRowView)this.tabCauchosGrid.SelectedItems[0];
-            String id_cauchoS = row.Row.ItemArray[2].ToString();
-            id_caucho = Convert.ToUInt16(id_cauchoS);
+            id_contrato_abierto = Convert.ToUInt16(row.Row.ItemArray[2].ToString());
             btnRecojerCaucho.IsEnabled = true;
             btnRecojerCauchoReal.IsEnabled = true;
-            tabNuevoCauchoLoad(this.id_caucho);
+            tabNuevoCauchoLoad(this.id_contrato_abierto);
             this.nuevoCaucho.Focus();
 
         }
