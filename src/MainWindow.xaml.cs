@@ -24,7 +24,7 @@ namespace CuerpoVoluntarios
         private const string WindowTitle = "Cuerpo de Voluntarios Ejemplo";
  		private NumberStyles style;
         private CultureInfo culture;
-        private DateTime logingDate;
+        private DateTime loginDate;
         private DateTime logoutDate;
         private string UserFullname;
         private int user_id;
@@ -64,12 +64,7 @@ namespace CuerpoVoluntarios
         private bool checkIsRunningMySQL()
         {
             ServiceController sc = new ServiceController("mysql");
-            bool is_running = false;
-            if (sc.Status == ServiceControllerStatus.Running)
-            {
-                is_running = true;
-            }
-            if (is_running) return is_running;
+            if (sc.Status == ServiceControllerStatus.Running) return true;
             try
             {
                 sc.Start();
@@ -129,7 +124,7 @@ namespace CuerpoVoluntarios
             tabRecaudos.IsEnabled = true;
             tabCauchos.IsEnabled = true;
 
-            logingDate = System.DateTime.Now;
+            loginDate = System.DateTime.Now;
             LogOutInfoGroup.Visibility = System.Windows.Visibility.Visible;
 
             // Update the timer
@@ -173,7 +168,7 @@ namespace CuerpoVoluntarios
                 return;
             }
             logoutDate = System.DateTime.Now;
-            TimeLabel.Content = "Comienza: " + logingDate.ToShortDateString() + " " + logingDate.ToShortTimeString() + " Finaliza: " + logoutDate.ToShortDateString() + " " + logoutDate.ToShortTimeString();
+            TimeLabel.Content = "Comienza: " + loginDate.ToShortDateString() + " " + loginDate.ToShortTimeString() + " Finaliza: " + logoutDate.ToShortDateString() + " " + logoutDate.ToShortTimeString();
 
         }
 
@@ -204,10 +199,9 @@ namespace CuerpoVoluntarios
                                 id = -1;
                                 return false;
                             }
-                            bool IsAdmin = reader.GetBoolean(reader.GetOrdinal("admin"));
+                            this.IsAdmin = reader.GetBoolean(reader.GetOrdinal("admin"));
                             id = reader.GetInt16(reader.GetOrdinal("id"));
                             this.UserFullname = reader.GetString(reader.GetOrdinal("name"));
-                            this.IsAdmin = IsAdmin;
                             return true;  // If there are ANY results, then the user name exists
                         }
                     }
@@ -463,7 +457,7 @@ namespace CuerpoVoluntarios
                 st.Parameters.Add(new MySqlParameter("?habitacion", tabNewNombreHabitacion.Text));
                 st.Parameters.Add(new MySqlParameter("?comment",tabNewComentario.Text));
                 st.Parameters.Add(new MySqlParameter("?fecha_entrega", tabNewFechaEntrega.Value));
-                st.Parameters.Add(new MySqlParameter("?ContractID", id_contrato)); ;
+                st.Parameters.Add(new MySqlParameter("?ContractID", id_contrato));
                 st.Parameters["?ContractID"].Direction = ParameterDirection.Output;
                 st.ExecuteNonQuery();
                 id_contrato = Convert.ToUInt32(st.Parameters["?ContractID"].Value);
@@ -563,9 +557,9 @@ namespace CuerpoVoluntarios
             }
         }
 
-        private bool FindCaucho(int Username)
+        private bool FindCaucho(int numero_caucho)
         {
-            string sql = "select id from cauchos where num_caucho = " + Username + " ;";
+            string sql = "select id from cauchos where num_caucho = " + numero_caucho + " ;";
 
             using (MySqlConnection conn = new MySqlConnection(cs))
             {
@@ -679,9 +673,9 @@ namespace CuerpoVoluntarios
                     conn.Open();
                 }
 
-                MySqlDataAdapter trA = new MySqlDataAdapter(command);
+                MySqlDataAdapter adapter = new MySqlDataAdapter(command);
                 DataSet ds = new DataSet();
-                trA.Fill(ds, "LoadCauchosBinding");
+                adapter.Fill(ds, "LoadCauchosBinding");
                 ds.AcceptChanges();
                 tabCauchosGrid.DataContext = ds;
 
@@ -703,8 +697,7 @@ namespace CuerpoVoluntarios
                 {
                     conn.Open();
                     MySqlCommand command = new MySqlCommand(sql, conn);
-                    Int32  count = Convert.ToInt32(command.ExecuteScalar());
-                    tabCauchosAvailableLabel.Content = count.ToString();
+                    tabCauchosAvailableLabel.Content = Convert.ToInt32(command.ExecuteScalar()).ToString();
                 }
 
                 sql = "SELECT COUNT(*) FROM cauchos ca WHERE ca.caucho_contrato_id != '0';";
@@ -878,10 +871,10 @@ namespace CuerpoVoluntarios
             RefreshComments();
         }
 
-        private void ShowError(Control hai, string errormessage)
+        private void ShowError(Control control, string errormessage)
         {
             MessageBox.Show(errormessage);
-            hai.Focus();
+            control.Focus();
         }
         
         private void CommentSaveButton_Click(object sender, RoutedEventArgs e)
