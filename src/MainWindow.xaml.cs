@@ -216,7 +216,7 @@ namespace CuerpoVoluntarios
             }
         }
 
-        private string DateTimeSQLite(DateTime datetime)
+        private string DateTimeSQL(DateTime datetime)
         {
             string dateTimeFormat = @"{0}-{1}-{2} {3}:{4}:{5}.{6}";
             return String.Format(dateTimeFormat,
@@ -259,7 +259,7 @@ namespace CuerpoVoluntarios
                 MySqlCommand command = new MySqlCommand(sql, conn);
                 command.Parameters.AddWithValue("@name", tabAdminUsersFullName.Text);
                 command.Parameters.AddWithValue("@username", tabAdminUsersUsername.Text);
-                command.Parameters.AddWithValue("@created_date", DateTimeSQLite(System.DateTime.Now));
+                command.Parameters.AddWithValue("@created_date", DateTimeSQL(System.DateTime.Now));
                 command.ExecuteNonQuery();
             }
 
