@@ -125,7 +125,7 @@ namespace CuerpoVoluntarios.Tests
                 st.Parameters.Add(new MySqlParameter("?telefono", "555-0101"));
                 st.Parameters.Add(new MySqlParameter("?habitacion", habitacion));
                 st.Parameters.Add(new MySqlParameter("?comment", ""));
-                st.Parameters.Add(new MySqlParameter("?fecha_entrega", (DateTime?)new DateTime(2026, 12, 1)));
+                st.Parameters.Add(new MySqlParameter("?fecha_entrega", new DateTime(2026, 12, 1)));
                 st.Parameters.Add(new MySqlParameter("?ContractID", id_contrato));
                 st.Parameters["?ContractID"].Direction = ParameterDirection.Output;
                 st.ExecuteNonQuery();
@@ -253,7 +253,7 @@ namespace CuerpoVoluntarios.Tests
         {
             uint caucho_id, num_caucho;
             uint id_contrato = CreateContract(out caucho_id, out num_caucho);
-            InsertDonativo(id_contrato, 15.25m, "Segundo", (DateTime?)new DateTime(2026, 12, 5), AdminId());
+            InsertDonativo(id_contrato, 15.25m, "Segundo", new DateTime(2026, 12, 5), AdminId());
 
             uint loaded_id; string paciente;
             DataTable log = LoadContract(id_contrato, out loaded_id, out paciente);
